@@ -1,0 +1,15 @@
+using CyvoVoSystem;
+using JalbeMex.UsbNotification;
+using System;
+
+namespace ZalleRia
+{
+    /// <summary>
+    /// Event data pairing a unit's record with the USB port it attached on.
+    /// </summary>
+    public class AttachUnitEventArgs : EventArgs
+    {
+        public CyvoVo lRecord { get; set; }
+        public USBPortInfo USBComID;
+    }
+}
