@@ -1,5 +1,5 @@
 using CyvoVoSystem;
-using JalbeMex.UsbNotification;
+using static JalbeMex.UsbNotification;
 using System;
 using System.ComponentModel;
 using System.Text.RegularExpressions;

@@ -10,9 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.ComponentModel;
 
-using ListenExceptions;
 using CyvoVoSystem;
-using lEvent;
 
 namespace ZalleRia {
     /// <summary>
