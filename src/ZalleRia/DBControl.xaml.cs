@@ -223,9 +223,8 @@ namespace ZalleRia {
             if (e.PropertyType == typeof(System.DateTime)) {
                 DataGridTextColumn textColumn = e.Column as DataGridTextColumn;
                 if (textColumn != null) {
-                    // hh gives 12-hour time without an AM/PM marker, so 14:05 and 02:05 both show
-                    // as "02:05".
-                    textColumn.Binding.StringFormat = "{0:MM-dd-yy hh:mm}";
+                    // HH gives 24-hour time, so 14:05 and 02:05 stay apart without an AM/PM marker.
+                    textColumn.Binding.StringFormat = "{0:MM-dd-yy HH:mm}";
                 }
             }
         }
