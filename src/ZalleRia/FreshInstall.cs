@@ -304,7 +304,8 @@ namespace ZalleRia
             {
                 App.splashScreen.AddMessage("Installing Listen Smartcard driver");
                 // The installer is looked up in a "smartcard" folder next to the running assembly.
-                string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+                // Location is a file path; CodeBase would be a file:// URI.
+                string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 string os_arch = "";                                                        
                 os_arch = @"\smartcard\dpinst.exe";
                  path += os_arch;
@@ -323,7 +324,11 @@ namespace ZalleRia
                 {
                     Xceed.Wpf.Toolkit.MessageBox.Show("Unable to install smartcard driver", "Driver Install Failure", MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
-                }                  
+                }
+                finally
+                {
+                    p.Dispose();
+                }
                 return true;
             }
             return false;
@@ -713,7 +718,8 @@ namespace ZalleRia
                 string appDataParent = Path.GetDirectoryName(currentAppDataPath);
                 if (!string.IsNullOrEmpty(appDataParent) && priorVersionOnDisk != null)
                 {
-                    priorVersionDataPath = Path.Combine(appDataParent, priorVersionOnDisk.Major + "." + priorVersionOnDisk.Minor + "." + priorVersionOnDisk.Build);
+                    // The folder is named with every component of its version, as it was parsed.
+                    priorVersionDataPath = Path.Combine(appDataParent, priorVersionOnDisk.ToString());
                     priorVersionDataExists = Directory.Exists(priorVersionDataPath);
                 }
             }
@@ -785,6 +791,7 @@ namespace ZalleRia
                 {
                     iDSPLog.WriteLine("Directory does not exist in ImportPriorVersionAppData");
                 }
+                Directory.CreateDirectory(path + @"\Database");
                 for (int n = 0; n < filePaths.Count(); n++)
                 {
                     string dest = path + @"\Database\" + Path.GetFileName(filePaths[n]);
@@ -842,7 +849,9 @@ namespace ZalleRia
             catch (System.SystemException e)
             {
                 iDSPLog.WriteLine("Firmware Files Copy Failed: " + e.Message);
+                filePaths = new string[0];
             }
+            Directory.CreateDirectory(path + @"\Firmware");
             for (int n = 0; n < filePaths.Count(); n++)
             {
                 string dest = path + @"\Firmware\" + Path.GetFileName(filePaths[n]);
@@ -864,7 +873,9 @@ namespace ZalleRia
             catch (System.SystemException e)
             {
                 iDSPLog.WriteLine("Access Help Steps Folder Failed: " + e.Message);
+                filePaths = new string[0];
             }
+            Directory.CreateDirectory(path + @"\HelpSteps");
             for (int n = 0; n < filePaths.Count(); n++)
             {
                 string dest = path + @"\HelpSteps\" + Path.GetFileName(filePaths[n]);
@@ -886,7 +897,9 @@ namespace ZalleRia
             catch (System.SystemException e)
             {
                 iDSPLog.WriteLine("Access Image Folder Failed: " + e.Message);
+                filePaths = new string[0];
             }
+            Directory.CreateDirectory(path + @"\Images");
             for (int n = 0; n < filePaths.Count(); n++)
             {
                 string dest = path + @"\Images\" + Path.GetFileName(filePaths[n]);
@@ -1004,8 +1017,9 @@ namespace ZalleRia
             string result = string.Empty;
             // The WMI Caption is the OS display name, for example "Microsoft Windows 7
             // Professional"; callers match on its text.
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-            foreach (ManagementObject os in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem"))
+            using (ManagementObjectCollection osList = searcher.Get())
+            foreach (ManagementObject os in osList)
             {
                 result = os["Caption"].ToString();
                 // Only the first result is read. An empty string is returned if WMI gives none.
