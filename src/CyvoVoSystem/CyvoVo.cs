@@ -73,7 +73,8 @@ namespace CyvoVoSystem
 
         /// <summary>
         /// Any column missing from theTable or a value of the wrong type is logged and stops
-        /// filling; the row is still returned, partly filled and not yet added to the table.
+        /// filling; null is then returned, so no partly filled row is stored. A returned row is
+        /// not yet added to the table.
         /// </summary>
         public DataRow MakeUserRow(DataTable theTable)
         {
@@ -155,6 +156,7 @@ namespace CyvoVoSystem
             catch (SystemException e)
             {
                 ZalleRia.iDSPLog.WriteLine("CyvoVoSystem.MakeRow() Error :\r\n" + e.Message);
+                return (null);
             }
 
             return (dr);
@@ -306,8 +308,9 @@ namespace CyvoVoSystem
             catch (NotSupportedException ex)
             {
                 ZalleRia.iDSPLog.WriteLine(String.Format("Image File Format Not supported in \nImageToByte call\nError:" + ex));
+                // No photo bytes; the PhotoID cell stays empty.
+                return null;
             }
-            // If Create failed, a null frame is added and Save then throws.
             encode.Frames.Add(frame);
             MemoryStream memory = new MemoryStream();
             encode.Save(memory);

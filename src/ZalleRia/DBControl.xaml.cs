@@ -240,6 +240,10 @@ namespace ZalleRia {
             } else {
                 theRow = lRec.MakeMaintRow(this._theDataTable);
             }
+            // MakeUserRow gives null when the record could not be filled; it has logged why.
+            if (theRow == null) {
+                return;
+            }
             _theDataTable.Rows.Add(theRow);
             // The new row is written first, and then the page is reloaded from the database.
             DBC_UpdateDB();
