@@ -2,6 +2,7 @@ using System;
 using System.Management;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using HidSharp;
 using System.Windows.Threading;
 using ZalleRia;
@@ -180,8 +181,9 @@ namespace JalbeMex
 
         /// <summary>
         /// Runs on a WMI worker thread. Anything that touches the window goes through the
-        /// Dispatcher, and the port lists are changed here without a lock.
+        /// Dispatcher. Synchronized with USBRemoved, so one handler changes the port lists at a time.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void USBAdded(Object sender, EventArgs e)
         {
             HIDBLPortsAvail = new List<USBPortInfo>(USBPortInfo.GetHIDAvailBLPorts());
@@ -204,11 +206,9 @@ namespace JalbeMex
                 }
                 else
                 {
-                    // Symmetric difference by DevicePath: ports in use but gone, plus ports
-                    // present but not yet in use. On arrival the second half holds the new ones,
-                    // but a stale in-use entry would come first and be re-added.
-                    IEnumerable<USBPortInfo> intersect = HIDBLPortsInUse.Where(x => !HIDBLPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath))
-                                                                        .Union(HIDBLPortsAvail.Where(x => !HIDBLPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath)));
+                    // Ports present but not yet in use, by DevicePath: the new ones. A stale in-use
+                    // entry of a port that is gone is not among them.
+                    IEnumerable<USBPortInfo> intersect = HIDBLPortsAvail.Where(x => !HIDBLPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath));
 
                     if (intersect.Count() > 0)
                     {
@@ -242,8 +242,7 @@ namespace JalbeMex
             }
             else
             {
-                IEnumerable<USBPortInfo> intersect = HIDPortsInUse.Where(x => !HIDPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath))
-                                                                   .Union(HIDPortsAvail.Where(x => !HIDPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath)));
+                IEnumerable<USBPortInfo> intersect = HIDPortsAvail.Where(x => !HIDPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath));
 
                 if (intersect.Count() > 0)
                 {
@@ -259,6 +258,7 @@ namespace JalbeMex
         /// Every USB removal triggers a full rescan of both modes. A unit switching from normal to
         /// bootloader mode shows up here as a normal-mode detach.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void USBRemoved(Object sender, EventArgs e)
         {
             HidDeviceLoader loader = new HidDeviceLoader();
@@ -272,14 +272,14 @@ namespace JalbeMex
             HIDBLPortsAvail = new List<USBPortInfo>(USBPortInfo.GetHIDAvailBLPorts());
             USBPortInfo deadBLPort = new USBPortInfo();
             // We shouldn't have more than 1 bootloader in use and so this should only ever find 0 or 1 ports.
-            IEnumerable<USBPortInfo> intersect2 = HIDBLPortsAvail.Where(x => !HIDBLPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath))
-                                                               .Union(HIDBLPortsInUse.Where(x => !HIDBLPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath)));
+            // Bootloaders in use that are gone, by DevicePath; one present but not yet claimed
+            // is still attached and is not among them.
+            IEnumerable<USBPortInfo> intersect2 = HIDBLPortsInUse.Where(x => !HIDBLPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath));
 
             if (intersect2.Count() > 0)
             {
                 deadBLPort = intersect2.First();
-                // Remove matches by reference. It only succeeds when the entry came from the
-                // in-use half of the difference.
+                // Remove matches by reference; the entry came from the in-use list itself.
                 HIDBLPortsInUse.Remove(deadBLPort);
                 parentWin.Dispatcher.BeginInvoke(new Action(() =>
                 {
@@ -294,12 +294,12 @@ namespace JalbeMex
             devicesStillAvail = loader.GetDevices(hex_vendorID, hexPID);
             HIDPortsAvail = new List<USBPortInfo>(USBPortInfo.GetHIDAvailLRxPorts());
             USBPortInfo deadPort = new USBPortInfo();
-            IEnumerable<USBPortInfo> intersect = HIDPortsAvail.Where(x => !HIDPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath))
-                                                              .Union(HIDPortsInUse.Where(x => !HIDPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath)));
+            // Taken as a list, since the loop below removes entries from HIDPortsInUse.
+            IEnumerable<USBPortInfo> intersect = HIDPortsInUse.Where(x => !HIDPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath)).ToList();
 
-            // Every normal-mode port that differs is detached, so several units unplugged within
-            // one polling window are all reported. For example, 3 in use and 1 still present gives
-            // 2 detaches.
+            // Every normal-mode port in use that is gone is detached, so several units unplugged
+            // within one polling window are all reported. For example, 3 in use and 1 still present
+            // gives 2 detaches.
             for (int index = 0; index < intersect.Count(); index++)
             {
                 deadPort = intersect.ElementAt(index);
