@@ -84,12 +84,14 @@ public class AlphanumComparatorFast : IComparer
             // letter chunk falls to string comparison.
             if (char.IsDigit(space1[0]) && char.IsDigit(space2[0]))
             {
-                // The buffer keeps unused trailing '\0' slots, so the string built from it carries
-                // them too; int.Parse accepts trailing nulls, and a run too long for Int32 throws
-                // OverflowException.
-                int thisNumericChunk = int.Parse(str1);
-                int thatNumericChunk = int.Parse(str2);
-                result = thisNumericChunk.CompareTo(thatNumericChunk);
+                // Compared as digit text without leading zeros, so a run of any length orders by
+                // value: the longer run is the larger number, and runs of equal length compare
+                // digit by digit.
+                string thisNumericChunk = new string(space1, 0, loc1).TrimStart('0');
+                string thatNumericChunk = new string(space2, 0, loc2).TrimStart('0');
+                result = thisNumericChunk.Length != thatNumericChunk.Length
+                    ? thisNumericChunk.Length.CompareTo(thatNumericChunk.Length)
+                    : string.CompareOrdinal(thisNumericChunk, thatNumericChunk);
             }
             else
             {
@@ -101,7 +103,9 @@ public class AlphanumComparatorFast : IComparer
                 return result;
             }
         }
-        // All chunks matched, so the shorter string sorts first: "A1" before "A1b".
-        return len1 - len2;
+        // All chunks matched. The string with characters left over sorts last ("A01" before
+        // "A1b"); when both ran out, the shorter string sorts first: "A1" before "A01".
+        int leftOver = (len1 - marker1) - (len2 - marker2);
+        return leftOver != 0 ? leftOver : len1 - len2;
     }
 }

@@ -14,6 +14,13 @@ namespace ZalleRia.Tests
         }
 
         [Fact]
+        public void DigitRunsLongerThanAnIntCompareAsNumbers()
+        {
+            Assert.True(comparer.Compare("Log20261213101500", "Log20261213101501") < 0);
+            Assert.True(comparer.Compare("SN123456789012", "SN99") > 0);
+        }
+
+        [Fact]
         public void ShorterMatchingStringSortsFirst()
         {
             Assert.True(comparer.Compare("A1", "A1b") < 0);
