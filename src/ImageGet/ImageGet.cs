@@ -82,8 +82,6 @@ namespace ImageGet
             Stream imageStreamSource;
             try
             {
-                // The stream stays open after this method returns. With the Default cache option
-                // the decoder may read pixels from it later, so it must not be closed here.
                 imageStreamSource = new FileStream(selPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             }
             catch (Exception ex)
@@ -92,12 +90,32 @@ namespace ImageGet
                 return null;
             }
 
-            JpegBitmapDecoder jpeg = new JpegBitmapDecoder(
-                imageStreamSource,
-                BitmapCreateOptions.PreservePixelFormat,
-                BitmapCacheOption.Default);
-            // A JPEG decodes to a single frame, so frame 0 is the whole image.
-            return jpeg.Frames[0];
+            try
+            {
+                // OnLoad reads the whole image now, so the stream is closed below and the file is
+                // not left locked.
+                JpegBitmapDecoder jpeg = new JpegBitmapDecoder(
+                    imageStreamSource,
+                    BitmapCreateOptions.PreservePixelFormat,
+                    BitmapCacheOption.OnLoad);
+                // A JPEG decodes to a single frame, so frame 0 is the whole image.
+                return jpeg.Frames[0];
+            }
+            catch (Exception ex)
+            {
+                // Not a valid JPEG: the default is loaded instead, and null comes back when a
+                // default image itself is not valid.
+                ZalleRia.iDSPLog.WriteLine($"ImageGet.LoadImage: '{selPath}' is not a valid image: {ex.Message}");
+                string defaultPath = ZalleRia.Properties.Settings.Default.ImagePath + ZalleRia.Properties.Settings.Default.PhotoIDDefault;
+                string bundledDefault = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "images", ZalleRia.Properties.Settings.Default.PhotoIDDefault ?? "PhotoID_Stub.jpg");
+                if (string.Equals(selPath, defaultPath, StringComparison.OrdinalIgnoreCase) || string.Equals(selPath, bundledDefault, StringComparison.OrdinalIgnoreCase))
+                    return null;
+                return LoadImage(defaultPath);
+            }
+            finally
+            {
+                imageStreamSource.Dispose();
+            }
         }
 
         /// <summary>
