@@ -131,7 +131,7 @@ namespace CardMasterUltra
 		/// Uses the usual two-call pattern. The first SCardListReaders call, with a null buffer,
 		/// returns the needed length in cch. The second call fills a buffer of that size. This also
 		/// establishes hContext, which ConnectToCard depends on, so this method must run before any
-		/// connect.
+		/// connect. The context of an earlier call is released first.
 		/// </summary>
 		public StringCollection FindAllReaders()
 		{
@@ -140,6 +140,10 @@ namespace CardMasterUltra
 			int cch = 0;
 			try
 			{
+				if (hContext != 0)
+				{
+					ModWinsCard.SCardReleaseContext(hContext);
+				}
 				//Establish context.
 				ifId = ModWinsCard.SCardEstablishContext(
 					ModWinsCard.SCARD_SCOPE_USER,
@@ -232,8 +236,8 @@ namespace CardMasterUltra
 		}
 
 		/// <summary>
-		/// Returns 0x00 when the query fails. Otherwise it returns the first response byte and
-		/// caches it.
+		/// Returns 0x00 when the query fails. Otherwise it returns the second response byte, the
+		/// option that follows the 90 status byte, and caches it.
 		/// </summary>
 		public byte GetPollingOptions()
 		{
@@ -242,7 +246,7 @@ namespace CardMasterUltra
 				return 0x00;
 			}
 
-			_pollOptionsByte = RcvBuff[0];
+			_pollOptionsByte = RcvBuff[1];
 
 			return _pollOptionsByte;
 		}
@@ -264,6 +268,8 @@ namespace CardMasterUltra
 			b[3] = _pollOptionsByte;
 			b[4] = 0x00;
 
+			// The reply is 2 bytes, the 90 status byte and the option.
+			RcvLen = 2;
 			int ifId = Transmit(b);
 			if (ifId != 0x00)
 			{
@@ -279,7 +285,7 @@ namespace CardMasterUltra
 		bool getParam()
 		{
 			int byteCount = 5;
-			// Expects 2 response bytes, and RcvBuff[0] is then taken as the option byte.
+			// Expects 2 response bytes, and RcvBuff[1] is then taken as the option byte.
 			RcvLen = 2;
 
 			byte[] p = new byte[byteCount];
