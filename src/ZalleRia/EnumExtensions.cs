@@ -7,8 +7,8 @@ namespace ZalleRia
     public static class EnumExtensions
     {
         /// <summary>
-        /// Returns the DisplayAttribute Name of the enum member. First throws when the value
-        /// matches no named member.
+        /// Returns the DisplayAttribute Name of the enum member, or the member's own name when it
+        /// has no DisplayAttribute. First throws when the value matches no named member.
         /// </summary>
         public static string GetDisplayName(this Enum enumValue)
         {
@@ -16,7 +16,7 @@ namespace ZalleRia
               .GetMember(enumValue.ToString())
               .First()
               .GetCustomAttribute<System.ComponentModel.DataAnnotations.DisplayAttribute>()
-              .Name;
+              ?.Name ?? enumValue.ToString();
         }
     }
 }

@@ -9,5 +9,11 @@ namespace ZalleRia.Tests
         {
             Assert.Equal("Unable to open the USB HID Stream.", ComErrCodes.HID_STREAMOPEN_FAILED.GetDisplayName());
         }
+
+        [Fact]
+        public void MemberWithoutDisplayGivesItsName()
+        {
+            Assert.Equal("PACKET_CONFIG", MSGCodes.PACKET_CONFIG.GetDisplayName());
+        }
     }
 }
