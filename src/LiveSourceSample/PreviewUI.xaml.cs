@@ -57,9 +57,9 @@ namespace LiveSourceSample
             // copy the panel's area from the screen
             Bitmap bmp = new Bitmap(r.Width, r.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
             System.Drawing.Point screen = panel1.PointToScreen(new System.Drawing.Point(panel1.ClientRectangle.X, panel1.ClientRectangle.Y));
-            // The Graphics object is not disposed here.
             Graphics gp = Graphics.FromImage(bmp);
             gp.CopyFromScreen(screen, System.Drawing.Point.Empty, new System.Drawing.Size(panel1.ClientRectangle.Width, panel1.ClientRectangle.Height));
+            gp.Dispose();
             BitmapSource img = Bitmap2BitmapImage(bmp);
             bmp.Dispose();
             return(img);

@@ -70,9 +70,10 @@ namespace ZalleRia
             if (!File.Exists(filePath)) return false;
 
             XmlSerializer deserializer = new XmlSerializer(typeof(ZalleRiaTheme));
-            TextReader textReader = new StreamReader(filePath);
-            lTheme = (ZalleRiaTheme)deserializer.Deserialize(textReader);
-            textReader.Close();
+            using (TextReader textReader = new StreamReader(filePath))
+            {
+                lTheme = (ZalleRiaTheme)deserializer.Deserialize(textReader);
+            }
 
             // These writes change Settings.Default only in memory. They stay after a restart only
             // if Settings.Default.Save() is called.
