@@ -103,12 +103,11 @@ namespace ImageGet
             }
             catch (Exception ex)
             {
-                // Not a valid JPEG: the default is loaded instead, and null comes back when a
-                // default image itself is not valid.
+                // Not a valid JPEG: the default is loaded instead, with its own fallback, and null
+                // comes back when the image loaded for the default is not valid either.
                 ZalleRia.iDSPLog.WriteLine($"ImageGet.LoadImage: '{selPath}' is not a valid image: {ex.Message}");
                 string defaultPath = ZalleRia.Properties.Settings.Default.ImagePath + ZalleRia.Properties.Settings.Default.PhotoIDDefault;
-                string bundledDefault = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "images", ZalleRia.Properties.Settings.Default.PhotoIDDefault ?? "PhotoID_Stub.jpg");
-                if (string.Equals(selPath, defaultPath, StringComparison.OrdinalIgnoreCase) || string.Equals(selPath, bundledDefault, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(srcPath, defaultPath, StringComparison.OrdinalIgnoreCase))
                     return null;
                 return LoadImage(defaultPath);
             }
