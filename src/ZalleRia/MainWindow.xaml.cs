@@ -170,11 +170,16 @@ namespace ZalleRia
         }
 
         /// <summary>
-        /// True while the port is still among the HID ports in use, matched by DevicePath.
+        /// True while the port is still among the HID ports in use, matched by DevicePath. Takes
+        /// the lock that USBAdded and USBRemoved hold (their type), so the list is not read while
+        /// a WMI thread changes it.
         /// </summary>
         public bool IsUnitStillAttached(USBPortInfo port)
         {
-            return HIDPortsInUse.Any(p => p.DevicePath == port.DevicePath);
+            lock (typeof(JalbeMex.UsbNotification))
+            {
+                return HIDPortsInUse.Any(p => p.DevicePath == port.DevicePath);
+            }
         }
 
         /// <summary>
