@@ -151,20 +151,19 @@ namespace ZalleRia
 
             // Assets come from the same prior-version folder the database came from, so they match
             // that data.
-            string legacyVerRoot = priorVersionDir;
             string currentAppDataPath = System.Windows.Forms.Application.LocalUserAppDataPath;
 
-            CopyLegacyAssetFolder(legacyVerRoot, currentAppDataPath, "Images");
+            CopyLegacyAssetFolder(priorVersionDir, currentAppDataPath, "Images");
             // Only Setups and Firmware are copied with their subfolders; the other asset folders
             // copy top-level files only.
-            CopyLegacyAssetFolder(legacyVerRoot, currentAppDataPath, "Setups", recursive: true);
-            CopyLegacyAssetFolder(legacyVerRoot, currentAppDataPath, "Firmware", recursive: true);
-            CopyLegacyAssetFolder(legacyVerRoot, currentAppDataPath, "HelpSteps");
-            CopyLegacyAssetFolder(legacyVerRoot, currentAppDataPath, "Themes");
+            CopyLegacyAssetFolder(priorVersionDir, currentAppDataPath, "Setups", recursive: true);
+            CopyLegacyAssetFolder(priorVersionDir, currentAppDataPath, "Firmware", recursive: true);
+            CopyLegacyAssetFolder(priorVersionDir, currentAppDataPath, "HelpSteps");
+            CopyLegacyAssetFolder(priorVersionDir, currentAppDataPath, "Themes");
 
-            CopyLegacyAssetFile(legacyVerRoot, currentAppDataPath, "access.txt");
+            CopyLegacyAssetFile(priorVersionDir, currentAppDataPath, "access.txt");
 
-            CopyLegacyAssetFile(legacyVerRoot, currentAppDataPath, Path.Combine("iDSPUpdates", "internal.txt"));
+            CopyLegacyAssetFile(priorVersionDir, currentAppDataPath, Path.Combine("iDSPUpdates", "internal.txt"));
         }
 
         /// <summary>
@@ -306,9 +305,7 @@ namespace ZalleRia
                 // The installer is looked up in a "smartcard" folder next to the running assembly.
                 // Location is a file path; CodeBase would be a file:// URI.
                 string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-                string os_arch = "";                                                        
-                os_arch = @"\smartcard\dpinst.exe";
-                 path += os_arch;
+                path += @"\smartcard\dpinst.exe";
                 Process p = new Process();
                 // ShellExecute lets Windows handle the launch of dpinst.exe, including any
                 // elevation prompt it asks for.
@@ -392,12 +389,12 @@ namespace ZalleRia
         {
             // If opening the config fails, this stays null and no candidate is skipped as our own
             // file.
-            string ourOpenedReal = null;
+            string ownConfigPath = null;
             try
             {
                 var our = System.Configuration.ConfigurationManager.OpenExeConfiguration(
                     System.Configuration.ConfigurationUserLevel.PerUserRoamingAndLocal);
-                ourOpenedReal = our?.FilePath;
+                ownConfigPath = our?.FilePath;
             }
             catch (Exception) { /* fall through and try anyway */ }
 
@@ -429,12 +426,12 @@ namespace ZalleRia
                 foreach (string treeDir in treeDirs)
                 {
                     string dirName = Path.GetFileName(treeDir);
-                    bool isPortalTree = false;
+                    bool isIDSPExeTree = false;
                     foreach (string prefix in iDSPExeTreeRoots)
                     {
-                        if (dirName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) { isPortalTree = true; break; }
+                        if (dirName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) { isIDSPExeTree = true; break; }
                     }
-                    if (!isPortalTree) continue;
+                    if (!isIDSPExeTree) continue;
 
                     IEnumerable<string> versionDirs;
                     try { versionDirs = Directory.EnumerateDirectories(treeDir); }
@@ -454,8 +451,8 @@ namespace ZalleRia
 
                         // Skip the one the config system actually opened for this process
                         // (case-insensitive path comparison).
-                        if (!string.IsNullOrEmpty(ourOpenedReal) &&
-                            string.Equals(candidate, ourOpenedReal, StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrEmpty(ownConfigPath) &&
+                            string.Equals(candidate, ownConfigPath, StringComparison.OrdinalIgnoreCase))
                             continue;
 
                         FileInfo fi = new FileInfo(candidate);
@@ -655,8 +652,8 @@ namespace ZalleRia
         {
             // Capture the current paths and flags before Upgrade() pulls in the prior
             // version's values; they are restored afterwards.
-            string dbPath        = ZalleRia.Properties.Settings.Default.FirmwarePath;
-            string firmwarePath  = ZalleRia.Properties.Settings.Default.HelpStepsPath;
+            string firmwarePath  = ZalleRia.Properties.Settings.Default.FirmwarePath;
+            string helpStepsPath = ZalleRia.Properties.Settings.Default.HelpStepsPath;
             string imagePath     = ZalleRia.Properties.Settings.Default.ImagePath;
             string setupsPath    = ZalleRia.Properties.Settings.Default.SetupsPath;
             string themesPath    = ZalleRia.Properties.Settings.Default.ThemesPath;
@@ -696,8 +693,8 @@ namespace ZalleRia
                 }
 
                 // The captured values are restored the same way on every exit path of this method.
-                ZalleRia.Properties.Settings.Default.FirmwarePath  = dbPath;
-                ZalleRia.Properties.Settings.Default.HelpStepsPath  = firmwarePath;
+                ZalleRia.Properties.Settings.Default.FirmwarePath  = firmwarePath;
+                ZalleRia.Properties.Settings.Default.HelpStepsPath  = helpStepsPath;
                 ZalleRia.Properties.Settings.Default.ImagePath      = imagePath;
                 ZalleRia.Properties.Settings.Default.SetupsPath     = setupsPath;
                 ZalleRia.Properties.Settings.Default.ThemesPath     = themesPath;
@@ -748,8 +745,8 @@ namespace ZalleRia
                     iDSPLog.WriteLine("Cross-isolation user.config import failed: " + ex.Message);
                 }
 
-                ZalleRia.Properties.Settings.Default.FirmwarePath  = dbPath;
-                ZalleRia.Properties.Settings.Default.HelpStepsPath  = firmwarePath;
+                ZalleRia.Properties.Settings.Default.FirmwarePath  = firmwarePath;
+                ZalleRia.Properties.Settings.Default.HelpStepsPath  = helpStepsPath;
                 ZalleRia.Properties.Settings.Default.ImagePath      = imagePath;
                 ZalleRia.Properties.Settings.Default.SetupsPath     = setupsPath;
                 ZalleRia.Properties.Settings.Default.ThemesPath     = themesPath;
@@ -944,8 +941,8 @@ namespace ZalleRia
                 iDSPLog.WriteLine("internal.txt File Copy Failed or not found: " + e.Message);
             }
 
-            ZalleRia.Properties.Settings.Default.FirmwarePath  = dbPath;
-            ZalleRia.Properties.Settings.Default.HelpStepsPath  = firmwarePath;
+            ZalleRia.Properties.Settings.Default.FirmwarePath  = firmwarePath;
+            ZalleRia.Properties.Settings.Default.HelpStepsPath  = helpStepsPath;
             ZalleRia.Properties.Settings.Default.ImagePath      = imagePath;
             ZalleRia.Properties.Settings.Default.SetupsPath     = setupsPath;
             ZalleRia.Properties.Settings.Default.ThemesPath     = themesPath;
