@@ -45,7 +45,7 @@ namespace JalbeMex
         static public string ListenPID = ZalleRia.Properties.Settings.Default.ListenPID;
         static public string ListenBLPID = ZalleRia.Properties.Settings.Default.ListenBLPID;
 
-        static public string testVal = ZalleRia.Properties.Settings.Default.FirmwarePath;
+        static public string FirmwarePath = ZalleRia.Properties.Settings.Default.FirmwarePath;
 
         static ManagementEventWatcher wInsert = null, wRemove = null;
         public class USBPortInfo
@@ -208,11 +208,11 @@ namespace JalbeMex
                 {
                     // Ports present but not yet in use, by DevicePath: the new ones. A stale in-use
                     // entry of a port that is gone is not among them.
-                    IEnumerable<USBPortInfo> intersect = HIDBLPortsAvail.Where(x => !HIDBLPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath));
+                    IEnumerable<USBPortInfo> newBLPorts = HIDBLPortsAvail.Where(x => !HIDBLPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath));
 
-                    if (intersect.Count() > 0)
+                    if (newBLPorts.Count() > 0)
                     {
-                        newBLPort = intersect.First();
+                        newBLPort = newBLPorts.First();
                         HIDBLPortsInUse.Add(newBLPort);
                         parentWin.Dispatcher.BeginInvoke(new Action(() =>
                         {
@@ -242,11 +242,11 @@ namespace JalbeMex
             }
             else
             {
-                IEnumerable<USBPortInfo> intersect = HIDPortsAvail.Where(x => !HIDPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath));
+                IEnumerable<USBPortInfo> newPorts = HIDPortsAvail.Where(x => !HIDPortsInUse.Any(x1 => x1.DevicePath == x.DevicePath));
 
-                if (intersect.Count() > 0)
+                if (newPorts.Count() > 0)
                 {
-                    newPort = intersect.First();
+                    newPort = newPorts.First();
                     HIDPortsInUse.Add(newPort);
                     parentWin.Dispatcher.BeginInvoke(DispatcherPriority.Normal, AttachCB, newPort);
                 }
@@ -261,24 +261,17 @@ namespace JalbeMex
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void USBRemoved(Object sender, EventArgs e)
         {
-            HidDeviceLoader loader = new HidDeviceLoader();
             // Here we scan for Bootload mode devices
-            ushort hex_vendorID = Convert.ToUInt16(ListenVID, 16);
-            ushort hex_blPID = Convert.ToUInt16(ListenBLPID, 16);
-
-            // These results are not read; the difference below uses the GetHIDAvail lists instead.
-            IEnumerable<HidDevice> devicesStillAvail = loader.GetDevices(hex_vendorID, hex_blPID);
-
             HIDBLPortsAvail = new List<USBPortInfo>(USBPortInfo.GetHIDAvailBLPorts());
             USBPortInfo deadBLPort = new USBPortInfo();
             // We shouldn't have more than 1 bootloader in use and so this should only ever find 0 or 1 ports.
             // Bootloaders in use that are gone, by DevicePath; one present but not yet claimed
             // is still attached and is not among them.
-            IEnumerable<USBPortInfo> intersect2 = HIDBLPortsInUse.Where(x => !HIDBLPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath));
+            IEnumerable<USBPortInfo> goneBLPorts = HIDBLPortsInUse.Where(x => !HIDBLPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath));
 
-            if (intersect2.Count() > 0)
+            if (goneBLPorts.Count() > 0)
             {
-                deadBLPort = intersect2.First();
+                deadBLPort = goneBLPorts.First();
                 // Remove matches by reference; the entry came from the in-use list itself.
                 HIDBLPortsInUse.Remove(deadBLPort);
                 parentWin.Dispatcher.BeginInvoke(new Action(() =>
@@ -289,26 +282,23 @@ namespace JalbeMex
 
 
             // OK, we need to do this again for the non-boot-loader (FW) mode
-            ushort hexPID = Convert.ToUInt16(ListenPID, 16);
-
-            devicesStillAvail = loader.GetDevices(hex_vendorID, hexPID);
             HIDPortsAvail = new List<USBPortInfo>(USBPortInfo.GetHIDAvailLRxPorts());
             USBPortInfo deadPort = new USBPortInfo();
             // Taken as a list, since the loop below removes entries from HIDPortsInUse.
-            IEnumerable<USBPortInfo> intersect = HIDPortsInUse.Where(x => !HIDPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath)).ToList();
+            IEnumerable<USBPortInfo> gonePorts = HIDPortsInUse.Where(x => !HIDPortsAvail.Any(x1 => x1.DevicePath == x.DevicePath)).ToList();
 
             // Every normal-mode port in use that is gone is detached, so several units unplugged
             // within one polling window are all reported. For example, 3 in use and 1 still present
             // gives 2 detaches.
-            for (int index = 0; index < intersect.Count(); index++)
+            for (int index = 0; index < gonePorts.Count(); index++)
             {
-                deadPort = intersect.ElementAt(index);
+                deadPort = gonePorts.ElementAt(index);
                 HIDPortsInUse.RemoveAll(n => n.DevicePath == deadPort.DevicePath);
                 // Send is the highest dispatcher priority, so detaches jump ahead of queued attach
                 // calls.
                 parentWin.Dispatcher.BeginInvoke(DispatcherPriority.Send, DetachCB, deadPort);
-                iDSPLog.WriteLine(deadPort.Name + " was just Detached as 1 of " + intersect.Count().ToString());
+                iDSPLog.WriteLine(deadPort.Name + " was just Detached as 1 of " + gonePorts.Count().ToString());
             } //for
         } //USBRemoved
-    } //class USBNotification
+    } //class UsbNotification
 } //namespace JalbeMex
