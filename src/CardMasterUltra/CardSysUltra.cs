@@ -136,7 +136,7 @@ namespace CardMasterUltra
 		public StringCollection FindAllReaders()
 		{
 			StringCollection readerNames = new StringCollection();
-			int ifId = -1;
+			int retCode = -1;
 			int cch = 0;
 			try
 			{
@@ -145,7 +145,7 @@ namespace CardMasterUltra
 					ModWinsCard.SCardReleaseContext(hContext);
 				}
 				//Establish context.
-				ifId = ModWinsCard.SCardEstablishContext(
+				retCode = ModWinsCard.SCardEstablishContext(
 					ModWinsCard.SCARD_SCOPE_USER,
 					0,
 					0,
@@ -160,35 +160,35 @@ namespace CardMasterUltra
 				return readerNames;
 			}
 
-			if (ifId != ModWinsCard.SCARD_S_SUCCESS)
+			if (retCode != ModWinsCard.SCARD_S_SUCCESS)
 			{
-				ZalleRia.iDSPLog.WriteLine("InitReader ModWinsCard.SCardEstablishContext:" + ModWinsCard.GetScardErrMsg(ifId));
+				ZalleRia.iDSPLog.WriteLine("InitReader ModWinsCard.SCardEstablishContext:" + ModWinsCard.GetScardErrMsg(retCode));
 				return readerNames;
 			}
 
 			//Retrieve the required buffersize
-			ifId = ModWinsCard.SCardListReaders(
+			retCode = ModWinsCard.SCardListReaders(
 				hContext,
 				null,
 				null,
 				ref cch);
-			if (ifId != ModWinsCard.SCARD_S_SUCCESS)
+			if (retCode != ModWinsCard.SCARD_S_SUCCESS)
 			{
-				ZalleRia.iDSPLog.WriteLine("FindAllReaders().SCardListReaders FAILED: " + ModWinsCard.GetScardErrMsg(ifId) + " (Returning Empty StringCollection)");
+				ZalleRia.iDSPLog.WriteLine("FindAllReaders().SCardListReaders FAILED: " + ModWinsCard.GetScardErrMsg(retCode) + " (Returning Empty StringCollection)");
 				return new StringCollection();
 			}
 
 			//Retrieve the names of all installed readers.
 			byte[] rName = new byte[cch];
 
-			ifId = ModWinsCard.SCardListReaders(
+			retCode = ModWinsCard.SCardListReaders(
 				hContext,
 				null,
 				rName,
 				ref cch);
-			if (ifId != ModWinsCard.SCARD_S_SUCCESS)
+			if (retCode != ModWinsCard.SCARD_S_SUCCESS)
 			{
-				ZalleRia.iDSPLog.WriteLine("FindAllReaders() Failed: " + ModWinsCard.GetScardErrMsg(ifId));
+				ZalleRia.iDSPLog.WriteLine("FindAllReaders() Failed: " + ModWinsCard.GetScardErrMsg(retCode));
 				return new StringCollection();
 			}
 
@@ -241,7 +241,7 @@ namespace CardMasterUltra
 		/// </summary>
 		public byte GetPollingOptions()
 		{
-			if (!getParam())
+			if (!GetParam())
 			{
 				return 0x00;
 			}
@@ -270,10 +270,10 @@ namespace CardMasterUltra
 
 			// The reply is 2 bytes, the 90 status byte and the option.
 			RcvLen = 2;
-			int ifId = Transmit(b);
-			if (ifId != 0x00)
+			int retCode = Transmit(b);
+			if (retCode != ModWinsCard.SCARD_S_SUCCESS)
 			{
-				ZalleRia.iDSPLog.WriteLine("FAIL In SetPollingOptions() :" + ModWinsCard.GetScardErrMsg(ifId));
+				ZalleRia.iDSPLog.WriteLine("FAIL In SetPollingOptions() :" + ModWinsCard.GetScardErrMsg(retCode));
 				return false;
 			}
 			else
@@ -282,7 +282,7 @@ namespace CardMasterUltra
 			}
 		}
 
-		bool getParam()
+		bool GetParam()
 		{
 			int byteCount = 5;
 			// Expects 2 response bytes, and RcvBuff[1] is then taken as the option byte.
@@ -295,10 +295,10 @@ namespace CardMasterUltra
 			p[3] = 0x00;
 			p[4] = 0x00;
 
-			int ifId = Transmit(p);
-			if (ifId != 0x00)
+			int retCode = Transmit(p);
+			if (retCode != ModWinsCard.SCARD_S_SUCCESS)
 			{
-				ZalleRia.iDSPLog.WriteLine("FAIL In GetParam() :" + ModWinsCard.GetScardErrMsg(ifId));
+				ZalleRia.iDSPLog.WriteLine("FAIL In GetParam() :" + ModWinsCard.GetScardErrMsg(retCode));
 				return false;
 			}
 			return true;
@@ -341,10 +341,10 @@ namespace CardMasterUltra
 		/// </summary>
 		public bool CheckCard()
 		{
-			int state = 0;
+			int readerLen = 0;
 			ATRLen = 32;
 
-			int ioSts = ModWinsCard.SCardStatus(hCard, ReaderName, ref state, ref dwState, ref Protocol, ref ATRVal[0], ref ATRLen);
+			int ioSts = ModWinsCard.SCardStatus(hCard, ReaderName, ref readerLen, ref dwState, ref Protocol, ref ATRVal[0], ref ATRLen);
 			if (ioSts != ModWinsCard.SCARD_S_SUCCESS)
 			{
 				ZalleRia.iDSPLog.WriteLine("SCardStatus in CheckCard() Failed : " + ModWinsCard.GetScardErrMsg(ioSts));
@@ -670,10 +670,10 @@ namespace CardMasterUltra
 			// Sets the receive capacity to the data length plus the 2-byte status word.
 			RcvLen = readBlockCmd[4] + 2;
 
-			int ifId = 0;
+			int retCode = 0;
 			try
 			{
-				ifId = Transmit(readBlockCmd);
+				retCode = Transmit(readBlockCmd);
 			}
 			catch (SystemException Ex)
 			{
@@ -681,9 +681,9 @@ namespace CardMasterUltra
 				return false;
 			}
 
-			if (ifId != 0x00)
+			if (retCode != ModWinsCard.SCARD_S_SUCCESS)
 			{
-				ZalleRia.iDSPLog.WriteLine("ReadBlock Error in Transmit:" + ModWinsCard.GetScardErrMsg(ifId));
+				ZalleRia.iDSPLog.WriteLine("ReadBlock Error in Transmit:" + ModWinsCard.GetScardErrMsg(retCode));
 				return false;
 			}
 
@@ -742,10 +742,10 @@ namespace CardMasterUltra
 
 			RcvLen = readBlockCmd[4] + 2;
 			
-			int ifId = 0;
+			int retCode = 0;
 			try
 			{
-				ifId = Transmit(readBlockCmd);
+				retCode = Transmit(readBlockCmd);
 			}
 			catch (SystemException Ex)
 			{
@@ -753,9 +753,9 @@ namespace CardMasterUltra
 				return false;
 			}
 
-			if (ifId != 0x00)
+			if (retCode != ModWinsCard.SCARD_S_SUCCESS)
 			{
-				ZalleRia.iDSPLog.WriteLine("ReadBlock Error in Transmit:" + ModWinsCard.GetScardErrMsg(ifId));
+				ZalleRia.iDSPLog.WriteLine("ReadBlock Error in Transmit:" + ModWinsCard.GetScardErrMsg(retCode));
 				return false;
 			}
 
@@ -882,10 +882,10 @@ namespace CardMasterUltra
 			
 			uint finalCount = 0;
 
-			int ifId = 0;
+			int retCode = 0;
 			try
 			{
-				ifId = Transmit(readBlockCmd);
+				retCode = Transmit(readBlockCmd);
 			}
 			catch (SystemException Ex)
 			{
@@ -893,9 +893,9 @@ namespace CardMasterUltra
 				return false;
 			}
 
-			if (ifId != 0x00)
+			if (retCode != ModWinsCard.SCARD_S_SUCCESS)
 			{
-				ZalleRia.iDSPLog.WriteLine("ReadBlock Error in Transmit:" + ModWinsCard.GetScardErrMsg(ifId));
+				ZalleRia.iDSPLog.WriteLine("ReadBlock Error in Transmit:" + ModWinsCard.GetScardErrMsg(retCode));
 				return false;
 			}
 
@@ -988,10 +988,10 @@ namespace CardMasterUltra
 			// The reply to a write is only the 2-byte status word.
 			RcvLen = 2;
 
-			int ifId = 0;
+			int retCode = 0;
 			try
 			{
-				ifId = Transmit(writeBlockCmd);
+				retCode = Transmit(writeBlockCmd);
 			}
 			catch (SystemException Ex)
 			{
@@ -999,7 +999,7 @@ namespace CardMasterUltra
 				return false;
 			}
 
-			if (ifId != 0x00)
+			if (retCode != ModWinsCard.SCARD_S_SUCCESS)
 			{
 				return false;
 			}
