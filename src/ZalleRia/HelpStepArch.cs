@@ -75,12 +75,12 @@ namespace ZalleRia
 
         public int NextStep()
         {
-            int cur_set = CurStepIndx + 1;
+            int nextStepIndx = CurStepIndx + 1;
 
-            CurStepIndx = cur_set;
+            CurStepIndx = nextStepIndx;
 
             // Stepping past the end holds at the last step: with 3 steps, index 2 stays 2.
-            if (cur_set == StepStrs.Count)
+            if (nextStepIndx == StepStrs.Count)
             {
                 CurStepIndx = StepStrs.Count - 1;
             }
@@ -102,13 +102,13 @@ namespace ZalleRia
 
         public void Save()
         {
-            String psd_set = Properties.Settings.Default.HelpStepsPath + "\\helpsteps.xml";
+            String helpStepsFile = Properties.Settings.Default.HelpStepsPath + "\\helpsteps.xml";
             // An existing helpsteps.xml is replaced by this serialization.
-            File.Delete(psd_set);
+            File.Delete(helpStepsFile);
 
-            XmlSerializer cur_obj = new XmlSerializer(typeof(HelpStepArch));
-            TextWriter txtWriter = new StreamWriter(psd_set);
-            cur_obj.Serialize(txtWriter, this);
+            XmlSerializer serializer = new XmlSerializer(typeof(HelpStepArch));
+            TextWriter txtWriter = new StreamWriter(helpStepsFile);
+            serializer.Serialize(txtWriter, this);
             txtWriter.Close();
         }
 
