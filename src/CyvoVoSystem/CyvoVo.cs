@@ -109,9 +109,9 @@ namespace CyvoVoSystem
                 dr["ChanMatrix"] = SerializeChanMatrix(_ChanMatrix);
                 dr["AutoChans"] = _AutoChans;
 
-                var cc = new ZalleRia.DefaultVolConverter();
+                var volConverter = new ZalleRia.DefaultVolConverter();
                 // The DefVolume column holds the converter's display form, not the raw level.
-                dr["DefVolume"] = cc.Convert(_DefVolume, null, null, null);
+                dr["DefVolume"] = volConverter.Convert(_DefVolume, null, null, null);
 
                 // showing "N/A" for non-IR -- no reason for it to Exist here at all
                 if (_Model.Contains("IR"))
@@ -192,14 +192,9 @@ namespace CyvoVoSystem
         /// </summary>
         private DataTable DeSerialize(Byte[] inArray)
         {
-            System.Byte[] array = inArray;
-            
             MemoryStream ms = new MemoryStream();
 
-            // Create a new DataTable    
-            DataTable tableClone = new DataTable();
-
-            ms.Write(array, 0, array.Length);
+            ms.Write(inArray, 0, inArray.Length);
 
             // Reset the position in the memory stream.
             ms.Seek(0, System.IO.SeekOrigin.Begin);
