@@ -22,15 +22,15 @@ namespace ZalleRia
         /// them. Serial and UnitID edits go straight into lRec.
         /// </summary>
         public AddUnitWin(CyvoVoSystem.CyvoVo lRec, ushort DBID, string DBSerial, 
-            MainWindow pWin, bool cE, string prompt, USBPortInfo ComID, int numWinz)
+            MainWindow pWin, bool conflictExists, string prompt, USBPortInfo ComID, int numWindows)
         {
-            numAddUnitWindows = numWinz;
+            numAddUnitWindows = numWindows;
             USBComID = ComID;
             _DBUnitID = DBID;
             _DBSerial = DBSerial;
             _prompt = prompt;
             lRecord = lRec;
-            _ConflictExists = cE;
+            _ConflictExists = conflictExists;
             parentWin = pWin;
 
             InitializeComponent();
