@@ -69,8 +69,8 @@ namespace ZalleRia {
             theTransport.SetUpTransport(this, theDBTableName);
 
             //Now set up the DB with the person who called us
-            String countNumMaintDBRecordsCommand = "SELECT count(*) as IsExists FROM " + theDBTableName;
-            theTransport.TotalRecs = ListenDB.GetNumRecords(countNumMaintDBRecordsCommand); //Moved here 3-16-12
+            String countRecordsCommand = "SELECT count(*) as IsExists FROM " + theDBTableName;
+            theTransport.TotalRecs = ListenDB.GetNumRecords(countRecordsCommand); //Moved here 3-16-12
             // Paging starts at the first page with the configured page size.
             theTransport.CurPage = 0;
             theTransport.RecsPerPage = Properties.Settings.Default.RecsPerPage;
@@ -346,7 +346,6 @@ namespace ZalleRia {
         }
 
         private void theGrid_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-            var selIndex = (sender as DataGrid).SelectedIndex;
         }
 
         private void theGrid_RowDoubleClick(object sender, RoutedEventArgs e) {
