@@ -60,7 +60,7 @@ namespace LiveSourceSample
             Graphics gp = Graphics.FromImage(bmp);
             gp.CopyFromScreen(screen, System.Drawing.Point.Empty, new System.Drawing.Size(panel1.ClientRectangle.Width, panel1.ClientRectangle.Height));
             gp.Dispose();
-            BitmapSource img = Bitmap2BitmapImage(bmp);
+            BitmapSource img = BitmapToBitmapSource(bmp);
             bmp.Dispose();
             return(img);
         }
@@ -68,7 +68,7 @@ namespace LiveSourceSample
         /// <summary>
         /// The WPF copy is independent of the HBITMAP, so the handle can be freed at once.
         /// </summary>
-        private BitmapSource Bitmap2BitmapImage(Bitmap bitmap)
+        private BitmapSource BitmapToBitmapSource(Bitmap bitmap)
         {
             IntPtr hBitmap = bitmap.GetHbitmap();
             try
